@@ -106,7 +106,7 @@ public static class WindowsSecret
     private struct Blob
     {
         public int Size;
-        public IntPtr Data;
+        public nint Data;
     }
     [DllImport("crypt32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern bool CryptProtectData(ref Blob input, string description, ref Blob entropy, nint reserved, nint prompt, int flags, out Blob output);
