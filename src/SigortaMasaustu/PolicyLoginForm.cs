@@ -74,6 +74,7 @@ internal sealed class PolicyLoginForm : Form
             Content = new FormUrlEncodedContent([new("username", user), new("password", pass)])
         };
         request.Headers.Add("Cookie", "STS_DESKTOP=" + server.Key);
+        request.Headers.ExpectContinue = false;
         using var response = await client.SendAsync(request);
         var session = response.Headers.TryGetValues("Set-Cookie", out var cookies)
             ? cookies.Select(cookie => cookie.Split(';')[0].Split(['='], 2)).LastOrDefault(pair => pair.Length == 2 && pair[0] == "SIGORTA_SESSION" && pair[1] is not ("" or "deleted"))?[1]

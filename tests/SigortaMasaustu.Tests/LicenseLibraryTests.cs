@@ -67,10 +67,10 @@ public class LicenseLibraryTests
         Assert.Matches("^RALRANOR-[0-9A-F]{8}-[0-9A-F]{8}-[0-9A-F]{8}-[0-9A-F]{8}$", LicenseProtocol.DeviceCode());
 }
 
-[CollectionDefinition("MachineId", DisableParallelization = true)]
-public class MachineIdCollection;
+[CollectionDefinition("Sequential", DisableParallelization = true)]
+public class SequentialCollection;
 
-[Collection("MachineId")]
+[Collection("Sequential")]
 public class MachineIdTests
 {
     [Fact]
