@@ -146,7 +146,7 @@ namespace Microsoft.Web.WebView2.Core
                 {
                     var html = await new StreamReader(response.GetResponseStream()).ReadToEndAsync();
                     var text = Regex.Replace(Regex.Replace(html, @"<(script|style)[^>]*>.*?</\1>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase), "<[^>]+>", " ");
-                    page.Text = string.Join(Environment.NewLine, WebUtility.HtmlDecode(text).Split('\n').Select(line => line.Trim()).Where(line => line != ""));
+                    page.Text = string.Join("\r\n", WebUtility.HtmlDecode(text).Split('\n').Select(line => line.Trim()).Where(line => line != ""));
                     links.Items.Clear();
                     foreach (Match a in Regex.Matches(html, @"<a\s([^>]*)>(.*?)</a>", RegexOptions.Singleline | RegexOptions.IgnoreCase))
                         if (Regex.Match(a.Groups[1].Value, "href=\"([^\"]*)\"") is { Success: true } href)
@@ -167,12 +167,15 @@ namespace Microsoft.Web.WebView2.WinForms
 {
     public class WebView2 : Control
     {
-        readonly TextBox page = new() { Name = "Page", Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
+        readonly TextBox page = new() { Name = "Page", Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill };
         readonly ListBox links = new() { Name = "Links", Dock = DockStyle.Bottom, Height = 140 };
         public WebView2()
         {
-            Controls.Add(page);
-            Controls.Add(links);
+            // Inside a Panel: Mono fills a plain Control's docked children in width only.
+            var panel = new Panel { Dock = DockStyle.Fill };
+            panel.Controls.Add(page);
+            panel.Controls.Add(links);
+            Controls.Add(panel);
         }
         public CoreWebView2 CoreWebView2 { get; private set; } = null!;
         public Uri? Source { get; set { field = value; if (value != null) CoreWebView2?.Navigate(value.ToString()); } }
