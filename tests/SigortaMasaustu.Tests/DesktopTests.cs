@@ -128,7 +128,7 @@ public class DesktopTests
         string info = Path.Combine(data, "info.json"), stop = Path.Combine(data, "stop");
         using var process = Run("--data", data, "--serve-only", "--info-file", info, "--stop-file", stop);
         JsonElement? served = null;
-        PumpUntil(() => { try { served = JsonDocument.Parse(File.ReadAllText(info)).RootElement; } catch (Exception) { } return served != null; });
+        Assert.True(SpinWait.SpinUntil(() => { try { served = JsonDocument.Parse(File.ReadAllText(info)).RootElement; } catch (Exception) { } return served != null; }, 30000));
         var page = Get(served!.Value.GetProperty("url").GetString() + "/", served.Value.GetProperty("key").GetString());
         Assert.Equal((302, "login.php"), (page.Status, page.Location));
         File.WriteAllText(stop, "");
