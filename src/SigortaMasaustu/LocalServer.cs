@@ -140,8 +140,8 @@ internal sealed class LocalServer(string root, string data, NetworkSettings sett
                 {
                     var request = await Request.Read(stream);
                     if (request is null) return;
-                    var answer = await Answer(request, network, port, ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString(), stream);
-                    if (answer is not null) await stream.WriteAsync(answer, 0, answer.Length);
+                    var answer = await Answer(request, network, port, ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString());
+                    await stream.WriteAsync(answer, 0, answer.Length);
                 }
             }
             catch (Exception ex) when (ex is IOException or SocketException or AuthenticationException or ObjectDisposedException)
@@ -151,13 +151,12 @@ internal sealed class LocalServer(string root, string data, NetworkSettings sett
         }
     }
 
-    /// <summary>The answer's bytes, or null when it was already written to the client (client mode).</summary>
-    async Task<byte[]?> Answer(Request request, bool network, int port, string remote, Stream client)
+    async Task<byte[]> Answer(Request request, bool network, int port, string remote)
     {
         if (!network && request.Cookie("STS_DESKTOP") != Key) return Response("403 Forbidden", [], "Erişim reddedildi.");
         var path = Uri.UnescapeDataString(request.Path);
         if (UserOnly.Disabled.Contains(Path.GetFileName(path))) return Response("403 Forbidden", [], "Bu sayfa masaüstü sürümünde kapalıdır.");
-        if (Settings.Mode == "client") return await Forward(request, client);
+        if (Settings.Mode == "client") return await Forward(request);
         if (path == "/") path = "/index.php";
         var app = Path.GetFullPath(Path.Combine(Root, "sts_final_test"));
         var file = Path.GetFullPath(Path.Combine(app, path.TrimStart('/')));
@@ -208,15 +207,14 @@ internal sealed class LocalServer(string root, string data, NetworkSettings sett
     }
 
     /// <summary>Client mode: the request goes to the office server and its answer back as it is.</summary>
-    async Task<byte[]?> Forward(Request request, Stream client)
+    async Task<byte[]> Forward(Request request)
     {
         var server = new Uri(Settings.Url!);
         using var connection = new TcpClient();
-        SslStream? ssl = null;
         try
         {
             await connection.ConnectAsync(server.Host, server.Port);
-            ssl = new SslStream(connection.GetStream(), false, (_, certificate, _, _) =>
+            using var ssl = new SslStream(connection.GetStream(), false, (_, certificate, _, _) =>
                 certificate is not null && string.Equals(Fingerprint(certificate), Settings.Fingerprint, StringComparison.OrdinalIgnoreCase));
             await ssl.AuthenticateAsClientAsync(server.Host, null, SslProtocols.Tls12, false);
             var head = new StringBuilder($"{request.Method} {request.Target} HTTP/1.1\r\nHost: {server.Authority}\r\n");
@@ -224,13 +222,14 @@ internal sealed class LocalServer(string root, string data, NetworkSettings sett
                 head.Append($"{name}: {value}\r\n");
             var bytes = Encoding.UTF8.GetBytes(head.Append("Connection: close\r\n\r\n").ToString()).Concat(request.Body).ToArray();
             await ssl.WriteAsync(bytes, 0, bytes.Length);
+            using var answer = new MemoryStream();
+            await ssl.CopyToAsync(answer);
+            return answer.ToArray();
         }
         catch (Exception ex) when (ex is SocketException or AuthenticationException or IOException)
         {
             return Response("502 Bad Gateway", [], "Ofis sunucusuna bağlanılamadı: " + ex.Message);
         }
-        using (ssl) await ssl.CopyToAsync(client);
-        return null;
     }
 
     static byte[] Response(string status, IEnumerable<(string Name, string Value)> headers, string text) =>
