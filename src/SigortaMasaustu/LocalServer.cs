@@ -199,10 +199,8 @@ internal sealed class LocalServer(string root, string data, NetworkSettings sett
         var bytes = output.ToArray();
         var text = Encoding.ASCII.GetString(bytes);
         var end = text.IndexOf("\r\n\r\n") is var crlf and >= 0 ? (crlf, crlf + 4) : text.IndexOf("\n\n") is var lf and >= 0 ? (lf, lf + 2) : (0, 0);
-        var headers = text.Substring(0, end.Item1).Split('\n').Select(line => line.TrimEnd('\r')).Where(line => line.Contains(':'))
-            .Select(line => (Name: line.Substring(0, line.IndexOf(':')).Trim(), Value: line.Substring(line.IndexOf(':') + 1).Trim())).ToList();
-        var status = headers.FirstOrDefault(h => h.Name.Equals("Status", StringComparison.OrdinalIgnoreCase)).Value
-            ?? (headers.Any(h => h.Name.Equals("Location", StringComparison.OrdinalIgnoreCase)) ? "302 Found" : "200 OK");
+        var headers = Request.ParseHeaders(text.Substring(0, end.Item1).Split('\n').Select(line => line.TrimEnd('\r')));
+        var status = Request.Find(headers, "Status") ?? (Request.Find(headers, "Location") is null ? "200 OK" : "302 Found");
         return Response(status, headers.Where(h => !h.Name.Equals("Status", StringComparison.OrdinalIgnoreCase)), bytes.Skip(end.Item2).ToArray());
     }
 
@@ -246,7 +244,11 @@ internal sealed class LocalServer(string root, string data, NetworkSettings sett
     sealed record Request(string Method, string Target, List<(string Name, string Value)> Headers, byte[] Body)
     {
         public string Path => Target.Split('?')[0];
-        public string? Header(string name) => Headers.FirstOrDefault(h => h.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).Value;
+        public string? Header(string name) => Find(Headers, name);
+        public static string? Find(IEnumerable<(string Name, string Value)> headers, string name) =>
+            headers.FirstOrDefault(h => h.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).Value;
+        public static List<(string Name, string Value)> ParseHeaders(IEnumerable<string> lines) => lines.Where(line => line.Contains(':'))
+            .Select(line => (line.Substring(0, line.IndexOf(':')).Trim(), line.Substring(line.IndexOf(':') + 1).Trim())).ToList();
         public string? Cookie(string name) => (Header("Cookie") ?? "").Split(';').Select(c => c.Trim().Split(['='], 2))
             .FirstOrDefault(c => c.Length == 2 && c[0] == name)?[1];
 
@@ -266,9 +268,7 @@ internal sealed class LocalServer(string root, string data, NetworkSettings sett
             var lines = Encoding.UTF8.GetString(buffer.GetBuffer(), 0, end).Split(["\r\n"], StringSplitOptions.None);
             var first = lines[0].Split(' ');
             if (first.Length < 3) throw new IOException("Geçersiz istek.");
-            var headers = lines.Skip(1).Where(line => line.Contains(':'))
-                .Select(line => (line.Substring(0, line.IndexOf(':')).Trim(), line.Substring(line.IndexOf(':') + 1).Trim())).ToList();
-            var request = new Request(first[0], first[1], headers, []);
+            var request = new Request(first[0], first[1], ParseHeaders(lines.Skip(1)), []);
             var body = new MemoryStream();
             body.Write(buffer.GetBuffer(), end + 4, (int)buffer.Length - end - 4);
             var length = long.TryParse(request.Header("Content-Length"), out var given) ? given : 0;
