@@ -6,7 +6,7 @@ internal sealed class MainWindow : Form
 {
     private readonly LocalServer server;
     private readonly WebView2 view = new() { Dock = DockStyle.Fill };
-    private CoreWebView2Environment? browser;
+    private CoreWebView2Environment? environment;
     private readonly string session;
     private bool reauthenticating, exitRequested, closing;
     private ServerWindow? serverSettings;
@@ -78,11 +78,11 @@ internal sealed class MainWindow : Form
     {
         try
         {
-            browser = await CoreWebView2Environment.CreateAsync(null, Path.Combine(server.Data, "webview"));
+            environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(server.Data, "webview"));
             // The window can close during each await. Stop here so a disposed view is never
             // touched.
             if (closing || IsDisposed) return;
-            await view.EnsureCoreWebView2Async(browser);
+            await view.EnsureCoreWebView2Async(environment);
             if (closing || IsDisposed) return;
             Configure(view.CoreWebView2);
             // Both cookies are added before the first navigation, so the very first request to
@@ -168,7 +168,7 @@ internal sealed class MainWindow : Form
                 {
                     // The child shares the same environment and data folder, so it also shares the
                     // cookies. Configure repeats every rule here, including for nested popups.
-                    await child.EnsureCoreWebView2Async(browser);
+                    await child.EnsureCoreWebView2Async(environment);
                     Configure(child.CoreWebView2);
                     e.NewWindow = child.CoreWebView2;
                     e.Handled = true;
