@@ -56,7 +56,7 @@ internal static class Program
         // The mutex name comes from the upper-cased root and data paths, so paths differing only
         // in letter case map to one instance. For example, "C:\App" and "C:\App\data" hash
         // "C:\APP|C:\APP\DATA" into 64 hex characters.
-        var appId = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes((root.ToUpperInvariant() + "|" + data.ToUpperInvariant()))));
+        var appId = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(root.ToUpperInvariant() + "|" + data.ToUpperInvariant())));
         using var mutex = new Mutex(true, @"Local\SigortaMasaustu_" + appId, out var isFirst);
         if (!isFirst)
         {
